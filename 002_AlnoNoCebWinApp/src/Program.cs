@@ -69,9 +69,8 @@ namespace AlnoNo.Ceb.WinApp
         /// </summary>
         static void GetConfig()
         {
-            // StartupPath is concatenated directly with the file name, so it must end with a
-            // separator for the path to resolve.
-            string configfile = Application.StartupPath + "config.json";
+            // config.json sits beside the exe; StartupPath has no separator at its end.
+            string configfile = Path.Combine(Application.StartupPath, "config.json");
             if (File.Exists(configfile))
             {
                 string jsonString = File.ReadAllText(configfile);

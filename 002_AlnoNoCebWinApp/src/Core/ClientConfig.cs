@@ -31,5 +31,9 @@ namespace AlnoNo.Ceb.WinApp.Core
         /// 数据处理批次。
         /// </summary>
         public int BatchFile { get; set; } = 20;
+        /// <summary>
+        /// 平台接口地址（validate、healthCheck、getMessages、updateMessages 的公共前缀）。
+        /// </summary>
+        public string PlatformUrl { get; set; } = "https://trade.gateway.example/zfpt/api/admin/client/";
     }
 }

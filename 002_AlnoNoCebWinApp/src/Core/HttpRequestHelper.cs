@@ -8,10 +8,10 @@ namespace AlnoNo.Ceb.WinApp.Core
     /// </summary>
     internal class HttpRequestHelper
     {
-        static readonly string UrlLogin = "https://trade.gateway.example/zfpt/api/admin/client/validate";
-        static readonly string UrlHealthCheck = "https://trade.gateway.example/zfpt/api/admin/client/healthCheck";
-        static readonly string UrlGetMessages = "https://trade.gateway.example/zfpt/api/admin/client/getMessages";
-        static readonly string UrlUpdateMessages = "https://trade.gateway.example/zfpt/api/admin/client/updateMessages";
+        static string UrlLogin => (ClientParam.RunConfig ?? new ClientConfig()).PlatformUrl + "validate";
+        static string UrlHealthCheck => (ClientParam.RunConfig ?? new ClientConfig()).PlatformUrl + "healthCheck";
+        static string UrlGetMessages => (ClientParam.RunConfig ?? new ClientConfig()).PlatformUrl + "getMessages";
+        static string UrlUpdateMessages => (ClientParam.RunConfig ?? new ClientConfig()).PlatformUrl + "updateMessages";
 
         /// <summary>
         /// Sends the credentials as param1 and param2.

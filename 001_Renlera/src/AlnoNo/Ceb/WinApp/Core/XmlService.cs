@@ -170,7 +170,7 @@ namespace AlnoNo.Ceb.WinApp.Core
         /// <param name="company">队列配置</param>
         /// <param name="signXmlMessage">已签名的XML内容</param>
         /// <returns></returns>
-        private static async Task SendMessageRabbitMQ(CompanyInfo company, byte[] signXmlMessage)
+        internal static async Task SendMessageRabbitMQ(CompanyInfo company, byte[] signXmlMessage)
         {
             // 1. 创建工厂
             ConnectionFactory factory = new()

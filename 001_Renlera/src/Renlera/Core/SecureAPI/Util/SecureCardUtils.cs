@@ -328,7 +328,7 @@ namespace Renlera.Core.SecureAPI.Util
             try
             {
                 uint ret = 0;
-                ret = WSSPSecureAPI.SpcGetCertNo(out string entId);
+                ret = WSSPSecureAPI.SpcGetEntID(out string entId);
                 //发送数据
                 if (ret != 0)
                 {

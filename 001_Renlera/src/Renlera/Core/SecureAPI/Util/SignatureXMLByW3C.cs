@@ -1,5 +1,5 @@
 using Renlera.Core.SecureAPI.MessageXml.Base;
-using System.Security.Cryptography.Xml;
+using XmlDsigC14NTransform = System.Security.Cryptography.Xml.XmlDsigC14NTransform;
 using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
