@@ -30,7 +30,7 @@ namespace AlnoNo.Ceb.WinApp
             Load += (s, e) => timer.Start();
         }
 
-        void Show(string message)
+        void AddLog(string message)
         {
             Log.Information(message);
             lstLog.Items.Insert(0, $"{DateTime.Now:HH:mm:ss} {message}");
@@ -49,7 +49,7 @@ namespace AlnoNo.Ceb.WinApp
                 var health = await HttpRequestHelper.CheckHealth();
                 if (health == null || !health.Ok)
                 {
-                    Show("平台不可用：" + health?.Msg);
+                    AddLog("平台不可用：" + health?.Msg);
                     return;
                 }
                 await SendPlatformMessages();
@@ -59,7 +59,7 @@ namespace AlnoNo.Ceb.WinApp
             catch (Exception ex)
             {
                 Log.Error(ex, "处理出错");
-                Show("处理出错：" + ex.Message);
+                AddLog("处理出错：" + ex.Message);
             }
             finally
             {
@@ -109,11 +109,11 @@ namespace AlnoNo.Ceb.WinApp
                     item.MqState = "0";
                     item.ResultInfo = ex.Message;
                 }
-                Show($"平台报文 {item.Id}：{item.ResultInfo}");
+                AddLog($"平台报文 {item.Id}：{item.ResultInfo}");
             }
             var update = await HttpRequestHelper.UpdateMessages(result.Data);
             if (update == null || !update.Ok)
-                Show("回报报文状态失败：" + update?.Msg);
+                AddLog("回报报文状态失败：" + update?.Msg);
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace AlnoNo.Ceb.WinApp
                 string signXml = SignatureCert.DoSign(File.ReadAllText(file), config.UkeyPwd);
                 if (string.IsNullOrEmpty(signXml))
                 {
-                    Show($"文件 {Path.GetFileName(file)} 签名失败，保留在原目录");
+                    AddLog($"文件 {Path.GetFileName(file)} 签名失败，保留在原目录");
                     continue;
                 }
                 var cert = new CertFileInfo
@@ -147,7 +147,7 @@ namespace AlnoNo.Ceb.WinApp
                 cert.CertFile = Encoding.UTF8.GetBytes(XmlService.SerializeDxp(cert.CertFileNo, cert.Sendid, cert.ReceiverId, cert.MsgType, signXml));
                 await XmlService.SendMessageRabbitMQ(Queue(ClientParam.InfoConfig.SendMQ), cert.CertFile);
                 File.Delete(cert.SourseFilePath);
-                Show($"文件 {cert.SourseFile} 已发送（{cert.MsgType}，{cert.CertFileNo}）");
+                AddLog($"文件 {cert.SourseFile} 已发送（{cert.MsgType}，{cert.CertFileNo}）");
             }
         }
 
@@ -163,7 +163,7 @@ namespace AlnoNo.Ceb.WinApp
             {
                 await XmlService.SendMessageRabbitMQ(Queue(ClientParam.InfoConfig.ReceiveMQ), File.ReadAllBytes(file));
                 File.Delete(file);
-                Show($"接收文件 {Path.GetFileName(file)} 已转发");
+                AddLog($"接收文件 {Path.GetFileName(file)} 已转发");
             }
         }
     }
