@@ -8,10 +8,11 @@ namespace AlnoNo.Ceb.WinApp.Core
     /// </summary>
     internal class HttpRequestHelper
     {
-        static string UrlLogin => (ClientParam.RunConfig ?? new ClientConfig()).PlatformUrl + "validate";
-        static string UrlHealthCheck => (ClientParam.RunConfig ?? new ClientConfig()).PlatformUrl + "healthCheck";
-        static string UrlGetMessages => (ClientParam.RunConfig ?? new ClientConfig()).PlatformUrl + "getMessages";
-        static string UrlUpdateMessages => (ClientParam.RunConfig ?? new ClientConfig()).PlatformUrl + "updateMessages";
+        static string BaseUrl => (ClientParam.RunConfig ?? new ClientConfig()).PlatformUrl;
+        static string UrlLogin => BaseUrl + "validate";
+        static string UrlHealthCheck => BaseUrl + "healthCheck";
+        static string UrlGetMessages => BaseUrl + "getMessages";
+        static string UrlUpdateMessages => BaseUrl + "updateMessages";
 
         /// <summary>
         /// Sends the credentials as param1 and param2.
