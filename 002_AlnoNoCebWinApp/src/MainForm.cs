@@ -98,6 +98,8 @@ namespace AlnoNo.Ceb.WinApp
                         throw new Exception("报文签名失败，请检查UKEY及密码");
                     string sendId = string.IsNullOrEmpty(item.SendDxpid) ? ClientParam.InfoConfig.Dxpid : item.SendDxpid;
                     string dxp = XmlService.SerializeDxp(XmlService.GetCopMsgId(sendId), sendId, item.ReceiveDxpid, MessageType(item.ReceiveDxpid), signXml);
+                    if (string.IsNullOrEmpty(dxp))
+                        throw new Exception("DXP报文封装失败");
                     await XmlService.SendMessageRabbitMQ(Queue(ClientParam.InfoConfig.SendMQ), Encoding.UTF8.GetBytes(dxp));
                     item.State = "1";
                     item.MqState = "1";
@@ -145,6 +147,11 @@ namespace AlnoNo.Ceb.WinApp
                     MsgType = MessageType(receiverId)
                 };
                 cert.CertFile = Encoding.UTF8.GetBytes(XmlService.SerializeDxp(cert.CertFileNo, cert.Sendid, cert.ReceiverId, cert.MsgType, signXml));
+                if (cert.CertFile.Length == 0)
+                {
+                    AddLog($"文件 {cert.SourseFile} DXP报文封装失败，保留在原目录");
+                    continue;
+                }
                 await XmlService.SendMessageRabbitMQ(Queue(ClientParam.InfoConfig.SendMQ), cert.CertFile);
                 File.Delete(cert.SourseFilePath);
                 AddLog($"文件 {cert.SourseFile} 已发送（{cert.MsgType}，{cert.CertFileNo}）");

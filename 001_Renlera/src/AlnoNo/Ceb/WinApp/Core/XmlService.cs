@@ -120,6 +120,7 @@ namespace AlnoNo.Ceb.WinApp.Core
             if (signResult.code != 0)
             {
                 Console.WriteLine($"Sm2Sign error: {signResult.msg}");
+                throw new Exception("加密机签名失败");
             }
             byte[] strSig = signResult.data;
             return strSig;
@@ -157,8 +158,9 @@ namespace AlnoNo.Ceb.WinApp.Core
                 dxp.Data = Convert.ToBase64String(Encoding.UTF8.GetBytes(xmlData));//DxP_Data标签中的业务数据以Base64编码
                 return SerializerToXmlDxp(dxp);
             }
-            catch
+            catch (Exception ex)
             {
+                Log.Warning(ex.ToString());
                 return string.Empty;
             }
 

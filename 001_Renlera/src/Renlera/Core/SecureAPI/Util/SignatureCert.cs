@@ -75,8 +75,9 @@ namespace Renlera.Core.SecureAPI.Util
 
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Log.Warning(ex.ToString());
                 return string.Empty;
             }
             finally

@@ -52,10 +52,11 @@ namespace Renlera.Core.SecureAPI.MessageXml.Base
 
                 return XmlService.SerializerToXmlDxp(dxpMsg);
             }
-            catch
+            catch (Exception ex)
             {
-                // Any exception from building or serializing is swallowed, so callers get an empty
+                // Any exception from building or serializing is logged, and callers get an empty
                 // string instead of an error and must check for it before sending.
+                Serilog.Log.Warning(ex.ToString());
                 return string.Empty;
             }
 
