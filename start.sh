@@ -7,9 +7,9 @@ if ! rabbitmq-diagnostics -q ping >/dev/null 2>&1; then
     until rabbitmq-diagnostics -q ping >/dev/null 2>&1; do sleep 1; done
 fi
 dotnet build -nologo -v q stubs/Platform/PlatformStub.csproj
-dotnet build -nologo -v q 002_AlnoNoCebWinApp/AlnoNoCebWinApp.csproj
+dotnet build -nologo -v q AlnoNoCebWinApp/AlnoNoCebWinApp.csproj
 mkdir -p data/import data/export data/receive
 mono stubs/Platform/bin/Debug/net48/PlatformStub.exe > platform.log 2>&1 &
 trap "kill $! 2>/dev/null" EXIT
 sleep 2
-MONO_IOMAP=all xvfb-run -a -s "-ac -screen 0 1024x768x24" mono 002_AlnoNoCebWinApp/bin/Debug/net48/Security.exe
+MONO_IOMAP=all xvfb-run -a -s "-ac -screen 0 1024x768x24" mono AlnoNoCebWinApp/bin/Debug/net48/Security.exe
