@@ -19,13 +19,13 @@ namespace AlnoNo.Ceb.WinApp
             {
                 if (isFirstInstance)
                 {
-                    // Logs roll daily and also at 1 MB (1 * 1024 * 1024 bytes), keeping at most 50
+                    // Logs roll daily and also at 1 MB (1024 * 1024 bytes), keeping at most 50
                     // files.
                     Log.Logger = new LoggerConfiguration()
                    .MinimumLevel.Debug()
                    .WriteTo.File(@"logs\ceb-update-.log",
                        rollingInterval: RollingInterval.Day,
-                       fileSizeLimitBytes: (long)1 * 1024 * 1024,
+                       fileSizeLimitBytes: 1024 * 1024,
                        rollOnFileSizeLimit: true,
                        retainedFileCountLimit: 50,
                        outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")

@@ -30,8 +30,7 @@ namespace AlnoNo.Ceb.WinApp.Core
                 string returnJson = await response.Content.ReadAsStringAsync();
                 // Returns null if the body is the literal "null". The HTTP status code is never
                 // checked, so an error page that is not JSON throws here.
-                var result= JsonSerializer.Deserialize<WebApiResult<LoginDto>>(returnJson, new JsonSerializerOptions{ PropertyNameCaseInsensitive = true});
-                return result;
+                return JsonSerializer.Deserialize<WebApiResult<LoginDto>>(returnJson, new JsonSerializerOptions{ PropertyNameCaseInsensitive = true});
             }
         }
         /// <summary>
@@ -45,7 +44,7 @@ namespace AlnoNo.Ceb.WinApp.Core
                 httpClient.DefaultRequestHeaders.Add("Authorization", ClientParam.Token);
                 HttpResponseMessage response = await httpClient.GetAsync(UrlHealthCheck);
                 string returnJson = await response.Content.ReadAsStringAsync();
-                var result= JsonSerializer.Deserialize<WebApiResult<string>>(returnJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true }); return result;
+                return JsonSerializer.Deserialize<WebApiResult<string>>(returnJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             }
         }
 
@@ -60,8 +59,7 @@ namespace AlnoNo.Ceb.WinApp.Core
                 httpClient.DefaultRequestHeaders.Add("Authorization", ClientParam.Token);
                 HttpResponseMessage response = await httpClient.GetAsync(UrlGetMessages);
                 string returnJson = await response.Content.ReadAsStringAsync();
-                var result= JsonSerializer.Deserialize<WebApiResult<List<MessageItem>>>(returnJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                return result;
+                return JsonSerializer.Deserialize<WebApiResult<List<MessageItem>>>(returnJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             }
         }
 
@@ -78,8 +76,7 @@ namespace AlnoNo.Ceb.WinApp.Core
                 StringContent content = new StringContent(jsonString, System.Text.Encoding.UTF8, "application/json");
                 HttpResponseMessage response = await httpClient.PostAsync(UrlUpdateMessages, content);
                 string returnJson = await response.Content.ReadAsStringAsync();
-                var result = JsonSerializer.Deserialize<WebApiResult<string>>(returnJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                return result;
+                return JsonSerializer.Deserialize<WebApiResult<string>>(returnJson, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             }
         }
     }

@@ -106,10 +106,10 @@ namespace AlnoNo.Ceb.WinApp.Core
                 xmlEle.InsertAfter(nodeT, nodeP);
             }
             byte[] strIn = Encoding.UTF8.GetBytes(xmlDoc.InnerXml);
-            var hSM = new SWHSM();
-            var sigService = new SignSm2(hSM);
+            var hsm = new SWHSM();
+            var sigService = new SignSm2(hsm);
 
-            var openResult = hSM.OpenDevice();
+            var openResult = hsm.OpenDevice();
             if (openResult.code != 0)
             {
                 Console.WriteLine( $"OpenDevice error: {openResult.msg}");
@@ -122,8 +122,7 @@ namespace AlnoNo.Ceb.WinApp.Core
                 Console.WriteLine($"Sm2Sign error: {signResult.msg}");
                 throw new Exception("加密机签名失败");
             }
-            byte[] strSig = signResult.data;
-            return strSig;
+            return signResult.data;
 
 
         }
@@ -206,8 +205,8 @@ namespace AlnoNo.Ceb.WinApp.Core
         /// <returns></returns>
         public static string GetCopMsgId(string dxpid)
         {
-            var offset = new Random();
-            return dxpid + DateTime.Now.ToString("yyyyMMddHHmmssfff") + offset.Next(100, 999);
+            var random = new Random();
+            return dxpid + DateTime.Now.ToString("yyyyMMddHHmmssfff") + random.Next(100, 999);
         }
 
         #endregion
@@ -218,8 +217,7 @@ namespace AlnoNo.Ceb.WinApp.Core
         {
             using StringReader sr = new(xml);
             XmlSerializer xs = new(typeof(T));
-            var t = (T)xs.Deserialize(sr);
-            return t;
+            return (T)xs.Deserialize(sr);
         }
 
         #endregion

@@ -15,13 +15,12 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret=0;
-                ret = WSSPSecureAPI.SpcGetCardID(out var info);
+                uint ret = WSSPSecureAPI.SpcGetCardID(out var info);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("获取卡号失败！错误代码：" + (ret));
-                    return new ResultValue { IsSuccess = false, Code = Convert.ToUInt32(ret), Message = "获取卡号失败！" };
+                    Log.Warning("获取卡号失败！错误代码：" + ret);
+                    return new ResultValue { IsSuccess = false, Code = ret, Message = "获取卡号失败！" };
                 }
                 resultValue.IsSuccess = true;
                 resultValue.Message = info;
@@ -49,7 +48,7 @@ namespace Renlera.Core.SecureAPI.Util
             var ret = WSSPSecureAPI.SpcVerifyPIN(passwd);
             if (ret != 0)
             {
-                Log.Warning("校验用户密码失败！错误代码：" + (ret));
+                Log.Warning("校验用户密码失败！错误代码：" + ret);
                 return new ResultValue { IsSuccess = false, Code = ret, Message = "校验用户密码失败！" };
             }
             ResultValue resultValue = new ResultValue { IsSuccess = true };
@@ -63,19 +62,18 @@ namespace Renlera.Core.SecureAPI.Util
         /// <returns></returns>
         public static ResultValue GetDevAsymAlgoFlag()
         {
-            ulong AlgoType = 0;
             var resultValue = new ResultValue();
             try
             {
-                var ret = WSSPSecureAPI.SpcGetDevAsymAlgoFlag(out AlgoType);
+                var ret = WSSPSecureAPI.SpcGetDevAsymAlgoFlag(out ulong algoType);
                 if (ret != 0)
                 {
-                    Log.Warning("获取设备算法标识失败！错误代码：" + (ret));
+                    Log.Warning("获取设备算法标识失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "获取设备算法标识失败！" };
                 }
                 resultValue.IsSuccess = true;
 
-                if (AlgoType== 0x0020100 )
+                if (algoType == 0x0020100)
                 {
                     resultValue.Message = "SM2";
                     resultValue.Value = 0x0020100;
@@ -107,12 +105,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcGetCertNo(out string certNo);
+                uint ret = WSSPSecureAPI.SpcGetCertNo(out string certNo);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("获取签名证书号失败！错误代码：" + (ret));
+                    Log.Warning("获取签名证书号失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "获取签名证书号失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -138,12 +135,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcGetSignCert(out string retSzInfo, out byte[] certDer);
+                uint ret = WSSPSecureAPI.SpcGetSignCert(out string retSzInfo, out byte[] certDer);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("获取证书内容失败！错误代码：" + (ret));
+                    Log.Warning("获取证书内容失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "获取证书内容失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -171,12 +167,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcSHA1Digest(szInfo, out string retSzInfo, out byte[] shaDem);
+                uint ret = WSSPSecureAPI.SpcSHA1Digest(szInfo, out string retSzInfo, out byte[] shaDem);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("获取文件的SHA值失败！错误代码：" + (ret));
+                    Log.Warning("获取文件的SHA值失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "获取文件的SHA值失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -236,12 +231,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcSignData(inData, out string retSzInfo, out byte[] signData);
+                uint ret = WSSPSecureAPI.SpcSignData(inData, out string retSzInfo, out byte[] signData);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("文件加签失败！错误代码：" + (ret));
+                    Log.Warning("文件加签失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "文件加签失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -263,12 +257,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcSignBytesData(inData, out string retSzInfo, out byte[] signData);
+                uint ret = WSSPSecureAPI.SpcSignBytesData(inData, out string retSzInfo, out byte[] signData);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("文件加签失败！错误代码：" + (ret));
+                    Log.Warning("文件加签失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "文件加签失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -296,12 +289,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcSignPemData(inPemData, out string retSzInfo);
+                uint ret = WSSPSecureAPI.SpcSignPemData(inPemData, out string retSzInfo);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("PEM编码失败！错误代码：" + (ret));
+                    Log.Warning("PEM编码失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "PEM编码失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -327,12 +319,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcGetEntID(out string entId);
+                uint ret = WSSPSecureAPI.SpcGetEntID(out string entId);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("获取企业编号失败！错误代码：" + (ret));
+                    Log.Warning("获取企业编号失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "获取企业编号失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -358,12 +349,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcGetEntName(out string entName);
+                uint ret = WSSPSecureAPI.SpcGetEntName(out string entName);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("获取企业名称失败！错误代码：" + (ret));
+                    Log.Warning("获取企业名称失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "获取企业名称失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -389,12 +379,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcGetUName(out string uName);
+                uint ret = WSSPSecureAPI.SpcGetUName(out string uName);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("获取操作人姓名失败！错误代码：" + (ret));
+                    Log.Warning("获取操作人姓名失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "获取操作人姓名失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -421,12 +410,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcEncodePEM(inData, out string retSzInfo);
+                uint ret = WSSPSecureAPI.SpcEncodePEM(inData, out string retSzInfo);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("PEM编码失败！错误代码：" + (ret));
+                    Log.Warning("PEM编码失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "PEM编码失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -455,12 +443,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcVerifySignData(certDataPEM, inData, signDataPEM);
+                uint ret = WSSPSecureAPI.SpcVerifySignData(certDataPEM, inData, signDataPEM);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("校验签名失败！错误代码：" + (ret));
+                    Log.Warning("校验签名失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "校验签名失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -486,12 +473,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcDecodePEM(inData, out string retSzInfo, out byte[] decodePEM);
+                uint ret = WSSPSecureAPI.SpcDecodePEM(inData, out string retSzInfo, out byte[] decodePEM);
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("PEM解码失败！错误代码：" + (ret));
+                    Log.Warning("PEM解码失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "PEM解码失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -518,12 +504,11 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcInitEnvEx();
+                uint ret = WSSPSecureAPI.SpcInitEnvEx();
                 //发送数据
                 if (ret != 0)
                 {
-                    Log.Warning("初始化卡失败！错误代码：" + (ret));
+                    Log.Warning("初始化卡失败！错误代码：" + ret);
                     return new ResultValue { IsSuccess = false, Code = ret, Message = "初始化卡失败！" };
                 }
                 resultValue.IsSuccess = true;
@@ -549,14 +534,13 @@ namespace Renlera.Core.SecureAPI.Util
             ResultValue resultValue = new();
             try
             {
-                uint ret = 0;
-                ret = WSSPSecureAPI.SpcClearEnv();
+                uint ret = WSSPSecureAPI.SpcClearEnv();
                 //发送数据
                 if (ret != 0)
                 {
                     resultValue.IsSuccess = false;
                     resultValue.Message = "关闭卡失败";
-                    Log.Warning("关闭卡失败！错误代码：" + (ret));
+                    Log.Warning("关闭卡失败！错误代码：" + ret);
                 }
                 else
                 {

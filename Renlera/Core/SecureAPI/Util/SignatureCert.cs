@@ -80,9 +80,6 @@ namespace Renlera.Core.SecureAPI.Util
                 Log.Warning(ex.ToString());
                 return string.Empty;
             }
-            finally
-            {
-            }
         }
 
         /// <summary>

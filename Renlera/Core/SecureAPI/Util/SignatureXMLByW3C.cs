@@ -55,26 +55,26 @@ namespace Renlera.Core.SecureAPI.Util
         /// <returns></returns>
         public static string XmlC14NTransform(string str)
         {
-            var stream1 = new MemoryStream();
+            var stream = new MemoryStream();
             try
             {
                 // 将字符串转换成流
                 var stringReader = new StringReader(str);
                 var xmlDocument = new XmlDocument { PreserveWhitespace = true };
                 xmlDocument.Load(stringReader);
-                XmlWriter xw = XmlWriter.Create(stream1);
+                XmlWriter xw = XmlWriter.Create(stream);
                 xmlDocument.WriteTo(xw);
                 xw.Flush(); //这一步很关键
 
                 // 流的位置复位
-                stream1.Position = 0;
+                stream.Position = 0;
                 // 调用转换算法
                 var dsig = new XmlDsigC14NTransform();
-                dsig.LoadInput(stream1);
-                stream1 = (MemoryStream)dsig.GetOutput(typeof(Stream));
+                dsig.LoadInput(stream);
+                stream = (MemoryStream)dsig.GetOutput(typeof(Stream));
 
                 //获取转换后的字符串
-                byte[] bt = stream1.ToArray();
+                byte[] bt = stream.ToArray();
                 return Encoding.UTF8.GetString(bt, 0, bt.Length);
             }
             catch
@@ -83,7 +83,7 @@ namespace Renlera.Core.SecureAPI.Util
             }
             finally
             {
-                stream1.Close();
+                stream.Close();
             }
         }
 
