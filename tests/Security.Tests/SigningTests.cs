@@ -11,7 +11,7 @@ using System.Xml.Serialization;
 namespace Security.Tests
 {
     /// <summary>
-    /// Renlera 提供的调用：UKey 签名、卡调用、SM4、XML、DXP、加密机签名、报文编号。
+    /// Renlera 与 XmlService 提供的调用：UKey 签名、卡调用、SM4、XML、DXP、加密机签名、报文编号。
     /// </summary>
     public class SigningTests
     {
